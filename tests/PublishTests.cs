@@ -22,13 +22,8 @@ namespace vallavia.Tests
             probe.Start();
             string url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "StoreServer.dll"), "--url", url,
-                "--user", "dev", "--password", "secret", "--uploads", Uploads, "--chunk-size", "4096" })
-            {
-                info.ArgumentList.Add(arg);
-            }
-            server = Process.Start(info);
+            server = Process.Start(new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "StoreServer.dll"), "--url", url,
+                "--user", "dev", "--password", "secret", "--uploads", Uploads, "--chunk-size", "4096" }) { RedirectStandardOutput = true });
             server.StandardOutput.ReadLine();
             string config = Publisher.Dll + ".config";
             File.WriteAllText(config + ".new", File.ReadAllText(config).Replace("http://localhost:8080", url));

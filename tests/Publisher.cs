@@ -14,13 +14,7 @@ namespace vallavia.Tests
 
         public static string Run(params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            info.ArgumentList.Add(Dll);
-            foreach (string arg in args)
-            {
-                info.ArgumentList.Add(arg);
-            }
-            using (Process process = Process.Start(info))
+            using (Process process = Process.Start(new ProcessStartInfo("dotnet", new[] { Dll }.Concat(args)) { RedirectStandardOutput = true }))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
@@ -33,10 +27,7 @@ namespace vallavia.Tests
         public static string RunInTerminal(params string[] args)
         {
             string command = string.Join(" ", new[] { "dotnet", Dll }.Concat(args).Select(a => "'" + a + "'"));
-            ProcessStartInfo info = new ProcessStartInfo("script") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            info.ArgumentList.Add("-qfc");
-            info.ArgumentList.Add(command);
-            info.ArgumentList.Add("/dev/null");
+            ProcessStartInfo info = new ProcessStartInfo("script", new[] { "-qfc", command, "/dev/null" }) { RedirectStandardInput = true, RedirectStandardOutput = true };
             using (Process process = Process.Start(info))
             using (new Timer(_ => process.Kill(true), null, 60000, Timeout.Infinite))
             {
