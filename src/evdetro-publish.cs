@@ -136,12 +136,12 @@ namespace vallavia
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Url);
             req.Method = "POST";
             req.ContentType = "application/json";
-            req.ContentLength = bodyRequest.Length;
+            req.ContentLength = Encoding.UTF8.GetByteCount(bodyRequest);
             req.Timeout = 3600000;
             try
             {
                 using (Stream stream = req.GetRequestStream())
-                using (StreamWriter streamWriter = new StreamWriter(stream, Encoding.ASCII))
+                using (StreamWriter streamWriter = new StreamWriter(stream, new UTF8Encoding()))
                     streamWriter.Write(bodyRequest);
 
                 using (Stream stream = req.GetResponse().GetResponseStream() ?? Stream.Null)
@@ -152,12 +152,12 @@ namespace vallavia
             {
                 Console.Out.WriteLine("-----------------");
                 Console.Out.WriteLine(e.Message);
-                return "";
+                return JsonConvert.SerializeObject(new { result = "fail", error = e.Message });
             }
         }
         private bool Login(string Url)
         {
-            string returnValue = Post(Url, "{\"username\":\"" + Username + "\",\"password\":\"" + Password + "\"}");
+            string returnValue = Post(Url, JsonConvert.SerializeObject(new { username = Username, password = Password }));
             dynamic result = JsonConvert.DeserializeObject(returnValue);
             if (((string)result.result).Equals("fail"))
             {
@@ -174,11 +174,11 @@ namespace vallavia
             Console.Out.WriteLine(Properties.Settings.Default.unknownResponce);
             return false;
         }
-        private void UploadInit(string Url)
+        private bool UploadInit(string Url)
         {
             FileInfo fi = new FileInfo(BuildPath);
             long size = fi.Length;
-            string returnValue = Post(Url, "{\"app_id\":\"" + AppId + "\",\"file_size\":" + size + ",\"is_download\":\"true\",\"session_id\":\"" + Session_id + "\"}");
+            string returnValue = Post(Url, JsonConvert.SerializeObject(new { app_id = AppId, file_size = size, is_download = "true", session_id = Session_id }));
             dynamic result = JsonConvert.DeserializeObject(returnValue);
             if (((string)result.result).Equals("fail"))
             {
@@ -190,15 +190,17 @@ namespace vallavia
                 total_chunks = (int)result.total_chunks;
                 chunk_size = (int)result.chunk_size;
                 Console.Out.WriteLine("Uploading initialized.");
+                return true;
             }
             else
             {
                 Console.Out.WriteLine(Properties.Settings.Default.unknownResponce);
             }
+            return false;
         }
         private bool UploadChunk(string Url, string chunkBuffer)
         {
-            string returnValue = Post(Url, "{\"upload_id\":\"" + upload_id + "\",\"app_id\":\"" + AppId + "\",\"chunk_data\":\"" + chunkBuffer + "\",\"session_id\":\"" + Session_id + "\"}");
+            string returnValue = Post(Url, JsonConvert.SerializeObject(new { upload_id, app_id = AppId, chunk_data = chunkBuffer, session_id = Session_id }));
             dynamic result = JsonConvert.DeserializeObject(returnValue);
             if (((string)result.result).Equals("fail"))
             {
@@ -222,7 +224,7 @@ namespace vallavia
         }
         private void UploadChunks(string Url)
         {
-            using (FileStream stream = new FileStream(BuildPath, FileMode.Open))
+            using (FileStream stream = new FileStream(BuildPath, FileMode.Open, FileAccess.Read))
             {
                 byte[] buffer = new byte[chunk_size];
                 int ByteRead = 0;
@@ -257,7 +259,7 @@ namespace vallavia
                     byte[] buffer = new byte[4096];
                     foreach (string file in filenames)
                     {
-                        ZipEntry entry = new ZipEntry(Path.GetFileName(file));
+                        ZipEntry entry = new ZipEntry(ZipEntry.CleanName(Path.GetRelativePath(DirectoryPath, file)));
                         // Setup the entry data as required.
                         entry.DateTime = DateTime.Now;
 
@@ -298,7 +300,10 @@ namespace vallavia
             }
             if (Login(Url + "/api/v1/user/login"))
             {
-                UploadInit(Url + "/api/v1/store/game/upload/init");
+                if (!UploadInit(Url + "/api/v1/store/game/upload/init"))
+                {
+                    return;
+                }
                 UploadChunks(Url + "/api/v1/store/game/upload/chunk");
 
                 Console.WriteLine("/******Just for test******/");
