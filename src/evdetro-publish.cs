@@ -176,8 +176,7 @@ namespace vallavia
         }
         private bool UploadInit(string Url)
         {
-            FileInfo fi = new FileInfo(BuildPath);
-            long size = fi.Length;
+            long size = new FileInfo(BuildPath).Length;
             string returnValue = Post(Url, JsonConvert.SerializeObject(new { app_id = AppId, file_size = size, is_download = "true", session_id = Session_id }));
             dynamic result = JsonConvert.DeserializeObject(returnValue);
             if (((string)result.result).Equals("fail"))
@@ -232,7 +231,7 @@ namespace vallavia
 
                 while ((ByteRead = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    string chunkBuffer = System.Convert.ToBase64String(buffer, 0, ByteRead);
+                    string chunkBuffer = Convert.ToBase64String(buffer, 0, ByteRead);
                     if (UploadChunk(Url, chunkBuffer))
                     {
                         Console.SetCursorPosition(0, Console.CursorTop - 1);
@@ -252,7 +251,7 @@ namespace vallavia
         {
             try
             {
-                string[] filenames = System.IO.Directory.GetFiles(DirectoryPath,"*.*",SearchOption.AllDirectories);
+                string[] filenames = Directory.GetFiles(DirectoryPath,"*.*",SearchOption.AllDirectories);
                 using (ZipOutputStream OutputStream = new ZipOutputStream(File.Create(OutputFilePath)))
                 {
                     OutputStream.SetLevel(CompressionLevel);
